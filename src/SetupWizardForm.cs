@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -16,8 +17,9 @@ namespace SubVisionAI
     /// </summary>
     internal sealed class SetupWizardForm : Form
     {
-        private const string PythonEmbedUrl = "https://www.python.org/ftp/python/3.11.9/python-3.11.9-embed-amd64.zip";
-        private const string GetPipUrl = "https://bootstrap.pypa.io/get-pip.py";
+        // SubVisionAI.exe.config appSettings of the same names override the download addresses.
+        private static string PythonEmbedUrl => ConfigurationManager.AppSettings["PythonEmbedUrl"] ?? "https://www.python.org/ftp/python/3.11.9/python-3.11.9-embed-amd64.zip";
+        private static string GetPipUrl => ConfigurationManager.AppSettings["GetPipUrl"] ?? "https://bootstrap.pypa.io/get-pip.py";
         private const string VcRedistDocsUrl = "https://learn.microsoft.com/en-us/cpp/windows/latest-supported-vc-redist";
 
         private readonly string _appDir;
