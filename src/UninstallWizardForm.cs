@@ -213,7 +213,7 @@ namespace SubVisionAI
             _btnCleanSelectedOnly.Click += (s, e) => ExecuteCleanup(false);
             Controls.Add(_btnCleanSelectedOnly);
 
-            _btnFullUninstall = SetupWizardForm.CreateFlatButton("Seçilileri Sil & Uygulamayı Kaldır",
+            _btnFullUninstall = SetupWizardForm.CreateFlatButton("Seçilileri Sil && Uygulamayı Kaldır",
                 new Point(215, 344), new Size(245, 36), accentRed, Color.White, accentRed);
             _btnFullUninstall.Click += (s, e) => ExecuteCleanup(true);
             Controls.Add(_btnFullUninstall);
