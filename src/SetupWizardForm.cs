@@ -234,6 +234,8 @@ namespace SubVisionAI
                 if (_isInstalling && !SetupSucceeded)
                 {
                     _cancelRequested = true;
+                    // The setup thread stops its download or tool process before the launcher exits.
+                    _workerThread?.Join();
                 }
             };
         }
@@ -461,7 +463,7 @@ namespace SubVisionAI
             {
                 if (_cancelRequested)
                 {
-                    try { proc.CloseMainWindow(); break; }
+                    try { proc.Kill(); break; }
                     catch { break; }
                 }
             }

@@ -1,21 +1,18 @@
 // Stand-in for the portable Python's python.exe and pythonw.exe, which can't be had here: it hands
-// its arguments on to the machine's python3 and returns its exit code. The same build serves as
+// its arguments on to the machine's python3 by becoming it (execvp), so that, as with the real
+// python.exe, one process does the work and its exit code is returned. The same build serves as
 // both names; Mono runs it as a managed .exe.
-using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 internal static class Program
 {
+    [DllImport("libc", SetLastError = true)]
+    private static extern int execvp(string file, string[] argv);
+
     private static int Main(string[] args)
     {
-        var psi = new ProcessStartInfo("python3", string.Join(" ", args.Select(Quote))) { UseShellExecute = false };
-        using var process = Process.Start(psi);
-        process.WaitForExit();
-        return process.ExitCode;
-    }
-
-    private static string Quote(string arg)
-    {
-        return arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 ? arg : "\"" + arg.Replace("\"", "\\\"") + "\"";
+        execvp("python3", new[] { "python3" }.Concat(args).Append(null).ToArray());
+        return 127;
     }
 }

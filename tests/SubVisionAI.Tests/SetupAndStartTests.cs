@@ -85,6 +85,37 @@ namespace SubVisionAI.Tests
         }
 
         [Fact]
+        public void Setup_CancelledWhilePipIsBootstrapping_StopsThePythonProcess()
+        {
+            string configPath = ServeStandInDownloads();
+            // This get-pip.py marks its start, then works on past the cancel before it marks its end.
+            // It ignores SIGTERM, which Mono's CloseMainWindow sends, as a process with no window
+            // ignores a close request on Windows.
+            File.WriteAllText(Path.Combine(_root, "www", "get-pip.py"),
+                "import os, signal, time\nsignal.signal(signal.SIGTERM, signal.SIG_IGN)\n" +
+                "here = os.path.dirname(os.path.abspath(__file__))\n" +
+                "open(os.path.join(here, 'started.txt'), 'w').close()\ntime.sleep(6)\n" +
+                "open(os.path.join(here, 'finished.txt'), 'w').close()\n");
+
+            AppDomain domain = AppDomain.CreateDomain("cancel", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = configPath });
+            try
+            {
+                var runner = (SetupRunner)domain.CreateInstanceAndUnwrap(typeof(SetupRunner).Assembly.FullName, typeof(SetupRunner).FullName);
+                Assert.False(runner.StartAndCancelOnceGetPipRuns(_appDir));
+            }
+            finally
+            {
+                // Unloading ends the setup thread, as the launcher's exit does.
+                AppDomain.Unload(domain);
+                SystemIntegrationHelper.RemovePublisherCertificateFromUserStore();
+            }
+            Thread.Sleep(7000);
+
+            Assert.True(File.Exists(Path.Combine(_appDir, "runtime", "started.txt")));
+            Assert.False(File.Exists(Path.Combine(_appDir, "runtime", "finished.txt")));
+        }
+
+        [Fact]
         public void Launcher_WithReadyRuntime_StartsMainPyAndCopiesItselfAsUninstaller()
         {
             using Process launcher = StartLauncher(depsInstalled: true);
@@ -155,6 +186,25 @@ namespace SubVisionAI.Tests
                 using var wizard = new SetupWizardForm(appDir);
                 RunSetupPipeline(wizard);
                 return wizard.SetupSucceeded;
+            }
+
+            /// <summary>
+            /// Gives the wizard its window, clicks "Kurulumu Başlat", then "İptal" once get-pip.py
+            /// has started.
+            /// </summary>
+            public bool StartAndCancelOnceGetPipRuns(string appDir)
+            {
+                using var wizard = new SetupWizardForm(appDir);
+                _ = wizard.Handle;
+                Call(wizard, "StartSetupAsync");
+                WaitForFile(Path.Combine(appDir, "runtime", "started.txt"), 30000);
+                Call(wizard, "RequestCancelAndClose");
+                return wizard.SetupSucceeded;
+            }
+
+            private static void Call(SetupWizardForm wizard, string method)
+            {
+                typeof(SetupWizardForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, null);
             }
         }
 
