@@ -256,9 +256,9 @@ namespace SubVisionAI
 
         /// <summary>
         /// Runs the removal steps in a fixed order on the UI thread. Application.DoEvents lets the
-        /// status text and progress bar repaint between blocking deletes. The fullUninstall flag
-        /// adds shortcut and registry removal plus core file deletion on top of whatever is
-        /// checked.
+        /// status text and progress bar repaint between blocking deletes. The fullUninstall flag,
+        /// with the core-app box ticked, adds shortcut and registry removal plus core file deletion
+        /// on top of whatever is checked.
         /// </summary>
         private void ExecuteCleanup(bool fullUninstall)
         {
@@ -284,10 +284,11 @@ namespace SubVisionAI
             // deleted.
             if (res != DialogResult.Yes) return;
 
-            // Both action buttons are disabled so a second click can't start a second cleanup
-            // while one is running. Cancel stays enabled.
+            // The action buttons and Cancel are disabled so a second click can't start a second
+            // cleanup, nor close the form, while one is running.
             _btnFullUninstall.Enabled = false;
             _btnCleanSelectedOnly.Enabled = false;
+            _btnClose.Enabled = false;
             _progressBar.FillColor = Color.FromArgb(220, 38, 38);
 
             // Step 1: Runtime
@@ -332,9 +333,8 @@ namespace SubVisionAI
                 SystemIntegrationHelper.RemovePublisherCertificateFromUserStore();
             }
 
-            // This condition reduces to fullUninstall alone, so the core-app checkbox doesn't
-            // change whether shortcuts and the registry are removed.
-            if (fullUninstall || _chkCoreApp.Checked && fullUninstall)
+            // Shortcuts, the registry and the core files go only when the core-app box is ticked.
+            if (_chkCoreApp.Checked && fullUninstall)
             {
                 _lblStatus.Text = "Kısayollar ve sistem kayıtları kaldırılıyor...";
                 Application.DoEvents();
@@ -342,7 +342,7 @@ namespace SubVisionAI
             }
 
             // Core files cleanup
-            if (fullUninstall)
+            if (_chkCoreApp.Checked && fullUninstall)
             {
                 // If a .git folder is present, the source files are kept so a developer checkout
                 // isn't wiped. Only a deployed copy loses its files.
