@@ -80,40 +80,38 @@ namespace SubVisionAI
                 return;
             }
 
+            string mainPy = Path.Combine(appDir, "main.py");
+
+            // If already installed, skip wizard and go straight to main.py
+            string readyPythonw = FindReadyPythonw(appDir);
+            // --setup forces the wizard even when a ready interpreter and main.py are present.
+            if (!forceSetup && readyPythonw != null && File.Exists(mainPy))
             {
-                string mainPy = Path.Combine(appDir, "main.py");
-
-                // If already installed, skip wizard and go straight to main.py
-                string readyPythonw = FindReadyPythonw(appDir);
-                // --setup forces the wizard even when a ready interpreter and main.py are present.
-                if (!forceSetup && readyPythonw != null && File.Exists(mainPy))
+                try
                 {
-                    try
-                    {
-                        // The launcher copies itself under the uninstaller name so that the name
-                        // triggers removal mode. A failed copy is ignored so the app still
-                        // launches.
-                        string uninstaller = Path.Combine(appDir, "SubVisionAI-Uninstaller.exe");
-                        if (!File.Exists(uninstaller))
-                            File.Copy(Application.ExecutablePath, uninstaller, true);
-                    }
-                    catch { }
-                    LaunchMainApp(readyPythonw, appDir, mainPy);
-                    return;
+                    // The launcher copies itself under the uninstaller name so that the name
+                    // triggers removal mode. A failed copy is ignored so the app still
+                    // launches.
+                    string uninstaller = Path.Combine(appDir, "SubVisionAI-Uninstaller.exe");
+                    if (!File.Exists(uninstaller))
+                        File.Copy(Application.ExecutablePath, uninstaller, true);
                 }
+                catch { }
+                LaunchMainApp(readyPythonw, appDir, mainPy);
+                return;
+            }
 
-                using (var wizard = new SetupWizardForm(appDir))
+            using (var wizard = new SetupWizardForm(appDir))
+            {
+                DialogResult dr = wizard.ShowDialog();
+                if (dr == DialogResult.OK && wizard.SetupSucceeded)
                 {
-                    DialogResult dr = wizard.ShowDialog();
-                    if (dr == DialogResult.OK && wizard.SetupSucceeded)
+                    // The interpreter is looked up again after setup. The app starts only when
+                    // setup reported success and the runtime now passes the readiness check.
+                    string rw = FindReadyPythonw(appDir);
+                    if (rw != null && File.Exists(mainPy))
                     {
-                        // The interpreter is looked up again after setup. The app starts only when
-                        // setup reported success and the runtime now passes the readiness check.
-                        string rw = FindReadyPythonw(appDir);
-                        if (rw != null && File.Exists(mainPy))
-                        {
-                            LaunchMainApp(rw, appDir, mainPy);
-                        }
+                        LaunchMainApp(rw, appDir, mainPy);
                     }
                 }
             }
