@@ -31,11 +31,10 @@ namespace SubVisionAI
         public UninstallWizardForm(string appDir)
         {
             _appDir = appDir;
-            // Despite the local variable name, this is the per-user LocalApplicationData folder.
-            // Models and settings may live either here or under the app folder, so both places are
-            // checked and cleaned.
-            string roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            _localAppDataDir = Path.Combine(roaming, "SubVisionAI");
+            // Models and settings may live either in the per-user LocalApplicationData folder or
+            // under the app folder, so both places are checked and cleaned.
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            _localAppDataDir = Path.Combine(localAppData, "SubVisionAI");
             InitializeUi();
         }
 
@@ -299,7 +298,7 @@ namespace SubVisionAI
                 Application.DoEvents();
                 SafeDeleteDir(Path.Combine(_appDir, "runtime"));
                 // The app-level __pycache__ is removed together with the runtime.
-                SafeDeleteDir(Path.Combine(_appDir, "__pycache__")); // Clean app python cache if existing
+                SafeDeleteDir(Path.Combine(_appDir, "__pycache__"));
             }
 
             // Step 2: Models
