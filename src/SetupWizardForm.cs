@@ -387,7 +387,7 @@ namespace SubVisionAI
             request.Timeout = 30000;
             request.ReadWriteTimeout = 30000;
 
-            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var response = request.GetResponse())
             using (Stream responseStream = response.GetResponseStream())
             using (var fs = new FileStream(destPath, FileMode.Create, FileAccess.Write))
             {
@@ -412,7 +412,7 @@ namespace SubVisionAI
                         if (subPct != lastPct)
                         {
                             lastPct = subPct;
-                            int overallPct = basePct + (int)Math.Round((spanPct * (subPct / 100.0)));
+                            int overallPct = basePct + (int)Math.Round(spanPct * (subPct / 100.0));
                             double dlMb = downloaded / 1048576.0;
                             double totalMb = totalBytes / 1048576.0;
                             UpdateProgress(stepLabel, overallPct, $"İndiriliyor: {dlMb:F1} MB / {totalMb:F1} MB");
