@@ -338,11 +338,8 @@ namespace SubVisionAI
                 _lblStatus.Text = "Kısayollar ve sistem kayıtları kaldırılıyor...";
                 Application.DoEvents();
                 SystemIntegrationHelper.RemoveShortcutsAndRegistry();
-            }
 
-            // Core files cleanup
-            if (_chkCoreApp.Checked && fullUninstall)
-            {
+                // Core files cleanup
                 // If a .git folder is present, the source files are kept so a developer checkout
                 // isn't wiped. Only a deployed copy loses its files.
                 bool isGitRepo = Directory.Exists(Path.Combine(_appDir, ".git"));
