@@ -201,18 +201,16 @@ namespace SubVisionAI.Tests
                 Call(wizard, "RequestCancelAndClose");
                 return wizard.SetupSucceeded;
             }
-
-            private static void Call(SetupWizardForm wizard, string method)
-            {
-                typeof(SetupWizardForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, null);
-            }
         }
 
         private static void RunSetupPipeline(SetupWizardForm wizard)
         {
-            typeof(SetupWizardForm)
-                .GetMethod("RunSetupPipeline", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(wizard, new object[] { false, true, false });
+            Call(wizard, "RunSetupPipeline", false, true, false);
+        }
+
+        private static void Call(SetupWizardForm wizard, string method, params object[] args)
+        {
+            typeof(SetupWizardForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(wizard, args);
         }
 
         private static bool WaitForFile(string path, int timeoutMs)
